@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+
+namespace DSCCertificateWebService
+{
+    public class DSCCertificateService
+    {
+        private HttpListener listener;
+        public DSCCertificateService()
+        {
+            listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:23121/DSCCertificateService/");
+        }
+
+        public void Start()
+        {
+            listener.Start();
+            Console.WriteLine("DSC Certificate Web Service is running.");
+            Task.Run(() => HandleRequests());
+        }
+        public void Stop()
+        {
+            listener.Stop();
+            Console.WriteLine("DSC Certificate Web Service has stopped.");
+        }
+        private async Task HandleRequests()
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                ProcessRequest(context);
+            }
+        }
+
+        private void ProcessRequest(HttpListenerContext context)
+        {
+            if (context.Request.HttpMethod == "OPTIONS")
+            {
+                context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                context.Response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
+                context.Response.Headers.Add("Access-Control-Allow-Headers", "Origin, X-Requested-With, Content-Type, Accept");
+                context.Response.StatusCode = 200;
+                context.Response.OutputStream.Close();
+            }
+            else
+            {
+                context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                context.Response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
+                context.Response.Headers.Add("Access-Control-Allow-Headers", "Origin, X-Requested-With, Content-Type, Accept");
+
+                X509Certificate2 dscResponse = GetDSCCertificateDetails();
+
+
+                string dscJsondata = Newtonsoft.Json.JsonConvert.SerializeObject(dscResponse);
+                var n = dscResponse.GetRSAPrivateKey();
+                var dscModel = new DSCModel();
+
+                string name = dscResponse.IssuerName.Name;
+                string[] values = name.Split(',');
+                int cnIndex = Array.FindIndex(values, element => element.Contains("CN="));
+                string[] cnParts = values[cnIndex].Split('=');
+                string authorityName = cnParts[1];
+
+
+                dscModel.AuthorityName = authorityName;
+                dscModel.PublicKey = dscResponse.PublicKey.ToString();
+                dscModel.SerialNo = dscResponse.SerialNumber.ToString();
+                dscModel.IssueDate =dscResponse.NotBefore.ToString("dd-MM-yyyy hh:mm:ss tt");
+                dscModel.ExpiryDate = dscResponse.NotAfter.ToString("dd-MM-yyyy hh:mm:ss tt");
+
+                string signName = dscResponse.SubjectName.Name;
+                string[] sValues = signName.Split(',');
+                int signCnIndex = Array.FindIndex(sValues, element => element.Contains("CN="));
+                string[] signCnParts = sValues[signCnIndex].Split('=');
+                string signzName = signCnParts[1];
+
+                dscModel.SignatoryName = signzName;
+                dynamic deserializedData = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(dscJsondata);
+                dscModel.PublicKey = dscJsondata;
+                dscModel.privateKey = n;
+                string dscSerializedData = Newtonsoft.Json.JsonConvert.SerializeObject(dscModel);
+
+                context.Response.ContentType = "application/json";
+                context.Response.StatusCode = 200;
+
+                using (var writer = new StreamWriter(context.Response.OutputStream, System.Text.Encoding.UTF8))
+                {
+                    writer.Write(dscSerializedData);
+                }
+            }
+        }
+        private byte[] SerializeCertificates(X509Certificate2 certificates)
+        {
+            string serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(certificates);
+            return System.Text.Encoding.UTF8.GetBytes(serializedData);
+        }
+
+        private X509Certificate2 GetDSCCertificateDetails()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+
+            X509Certificate2Collection certificates = store.Certificates;
+
+            X509Certificate2 selectedCertificate = null;
+
+            if (certificates.Count > 0)
+            {
+                // Display a certificate selection dialog to the user
+                X509Certificate2Collection selectedCertificates = X509Certificate2UI.SelectFromCollection(
+                    certificates, "Select Certificate", "Select a certificate to use", X509SelectionFlag.SingleSelection);
+
+                if (selectedCertificates.Count > 0)
+                {
+                    // Retrieve the selected certificate
+                    selectedCertificate = selectedCertificates[0];
+                }
+            }
+
+            if (selectedCertificate != null)
+            {
+
+                string issuerName = selectedCertificate.IssuerName.Name;
+                store.Close();
+            }
+
+            return selectedCertificate;
+        }
+
+      
+    }
+}
