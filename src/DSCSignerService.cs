@@ -247,7 +247,7 @@ namespace DSCCertificateWebService
                             {
                                 using (FileStream fs = new FileStream(tempFilePath, FileMode.Create))
                                 {
-                                    using (PdfStamper pdfStamper = PdfStamper.CreateSignature(r, fs, '\0'))
+                                    using (PdfStamper pdfStamper = PdfStamper.CreateSignature(r, fs, '\0', null, true))
                                     {
                                         PdfDictionary pg = reader.GetPageN(PageNumber);
 
@@ -366,7 +366,7 @@ namespace DSCCertificateWebService
                                     PdfSignatureAppearance appearance = pdfStamper.SignatureAppearance;
                                     appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
 
-                                    Image img = Image.GetInstance(tempFilePath + "/tick.png");
+                                    Image img = Image.GetInstance(Path.Combine(Directory.GetCurrentDirectory(), "Image", "tick.png"));
                                     appearance.Image = img;
 
                                     string sigTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm tt");
@@ -410,7 +410,7 @@ namespace DSCCertificateWebService
                             {
                                 using (FileStream fs = new FileStream(tempFilePath, FileMode.Create))
                                 {
-                                    using (PdfStamper pdfStamper = PdfStamper.CreateSignature(r, fs, '\0'))
+                                    using (PdfStamper pdfStamper = PdfStamper.CreateSignature(r, fs, '\0', null, true))
                                     {
                                         PdfDictionary pg = reader.GetPageN(PageNumber);
 
@@ -418,7 +418,7 @@ namespace DSCCertificateWebService
                                         PdfSignatureAppearance appearance = pdfStamper.SignatureAppearance;
                                         appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
 
-                                        Image img = Image.GetInstance(tempFilePath + "/tick.png");
+                                        Image img = Image.GetInstance(Path.Combine(Directory.GetCurrentDirectory(), "Image", "tick.png"));
                                         appearance.Image = img;
 
                                         string sigTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm tt");

@@ -264,7 +264,7 @@ namespace DSCCertificateWebService
                             {
                                 using (FileStream stream1 = new FileStream(folderPath, FileMode.Create))
                                 {
-                                    using (PdfStamper stamper = PdfStamper.CreateSignature(reader, stream1, '\0'))
+                                    using (PdfStamper stamper = PdfStamper.CreateSignature(reader, stream1, '\0', null, true))
                                     {
 
                                         PdfDictionary page = pdfReader.GetPageN(i);

@@ -1,0 +1,7 @@
+namespace DSCCertificateWebService
+{
+    public class RequestModel
+    {
+        public string InputRequest { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DSCCertificateWebService
+{
+    public class ResponseModel
+    {
+        public string Response { get; set; }
+    }
+}
