@@ -33,7 +33,15 @@ namespace DSCCertificateWebService
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                ProcessRequest(context);
+                try
+                {
+                    ProcessRequest(context);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
             }
         }
 
@@ -126,8 +134,8 @@ namespace DSCCertificateWebService
             {
 
                 string issuerName = selectedCertificate.IssuerName.Name;
-                store.Close();
             }
+            store.Close();
 
             return selectedCertificate;
         }

@@ -48,7 +48,15 @@ namespace DSCCertificateWebService
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                ProcessRequest(context);
+                try
+                {
+                    ProcessRequest(context);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
             }
         }
 
@@ -144,7 +152,7 @@ namespace DSCCertificateWebService
                 }
             }
 
-            string issuerName = selectedCertificate.IssuerName.Name;
+            string issuerName = selectedCertificate?.IssuerName.Name;
 
             store.Close();
             return selectedCertificate;
@@ -165,7 +173,8 @@ namespace DSCCertificateWebService
                 string DSCTempImage = @"Image";
 
                 string currentDirectory = Directory.GetCurrentDirectory();
-                string tempFilePath = Path.Combine(currentDirectory, tempFile);
+                string tempFilePath = Path.Combine(currentDirectory, tempFile, signGuid + ".pdf");
+                Directory.CreateDirectory(Path.Combine(currentDirectory, tempFile));
                 string DSCTempImagePath = Path.Combine(currentDirectory, DSCTempImage);
 
                 var parser = new X509CertificateParser();

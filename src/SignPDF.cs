@@ -49,7 +49,15 @@ namespace DSCCertificateWebService
             while (listener.IsListening)
             {
                 HttpListenerContext context = await listener.GetContextAsync();
-                ProcessRequest(context);
+                try
+                {
+                    ProcessRequest(context);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
             }
         }
 
@@ -118,9 +126,12 @@ namespace DSCCertificateWebService
                 {
                     dSCResponse = new DSCResponseModel();
                     dSCResponse.DSCReponse = "DSC Expired";
-                    response = new JavaScriptSerializer().Serialize(responsemodel);
+                    response = new JavaScriptSerializer().Serialize(dSCResponse);
                 }
-                response = DSCSignPDF(certificate, request.UnsingedPDF).ToString();
+                else
+                {
+                    response = DSCSignPDF(certificate, request.UnsingedPDF).ToString();
+                }
                 DSCResponseModel dresonseModes = JsonConvert.DeserializeObject<DSCResponseModel>(response.ToString());
                 responseString = JsonConvert.SerializeObject(dresonseModes);
 
@@ -160,6 +171,7 @@ namespace DSCCertificateWebService
 
                 string outputFile1 = obj.ToString() + ".pdf";
                 string outputPath = System.IO.Path.Combine(folderPath, outputFile1);
+                Directory.CreateDirectory(folderPath);
 
                 // Parse certificate chain
                 X509CertificateParser parser = new X509CertificateParser();
@@ -185,7 +197,7 @@ namespace DSCCertificateWebService
                             {
                                 if (pdfBytes == null || pdfBytes.Length == 0)
                                     throw new ArgumentException("PDF byte array is null or empty.");
-                                if (string.IsNullOrEmpty(folderPath))
+                                if (string.IsNullOrEmpty(outputPath))
                                     throw new ArgumentException("Output file path is null or empty.");
 
                                 // Validate the image file path
@@ -195,7 +207,7 @@ namespace DSCCertificateWebService
 
                                 using (PdfReader reader = new PdfReader(pdfBytes))
                                 {
-                                    using (FileStream stream = new FileStream(folderPath, FileMode.Create))
+                                    using (FileStream stream = new FileStream(outputPath, FileMode.Create))
                                     {
                                         try
                                         {
@@ -256,13 +268,13 @@ namespace DSCCertificateWebService
                         }
                         else
                         {
-                            byte[] existingPdfBytes = File.ReadAllBytes(folderPath);
+                            byte[] existingPdfBytes = File.ReadAllBytes(outputPath);
                             string base64String = Convert.ToBase64String(existingPdfBytes);
 
                             using (MemoryStream memoryStream = new MemoryStream(existingPdfBytes))
                             using (PdfReader reader = new PdfReader(memoryStream))
                             {
-                                using (FileStream stream1 = new FileStream(folderPath, FileMode.Create))
+                                using (FileStream stream1 = new FileStream(outputPath, FileMode.Create))
                                 {
                                     using (PdfStamper stamper = PdfStamper.CreateSignature(reader, stream1, '\0', null, true))
                                     {
@@ -313,14 +325,14 @@ namespace DSCCertificateWebService
                 dSCResponse.DSCReponse = "Success";
                 dSCResponse.Status = "Success";
                 // Read the PDF file into a byte array
-                byte[] fileBytes = File.ReadAllBytes(folderPath);
+                byte[] fileBytes = File.ReadAllBytes(outputPath);
 
                 // Convert the byte array to a base64 string
                 string base64String1 = Convert.ToBase64String(fileBytes);
                 dSCResponse.SignedContent = base64String1;
                 dSCResponse.DSCSignature = actualSignaure;
                 outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
-                File.Delete(folderPath);
+                File.Delete(outputPath);
 
 
                 JObject json1 = JObject.Parse(outputString.ToString());
@@ -330,6 +342,7 @@ namespace DSCCertificateWebService
             catch (Exception)
             {
                 dSCResponse.DSCReponse = "Failure";
+                dSCResponse.Status = "Failure";
                 outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
                 JObject json1 = JObject.Parse(outputString.ToString());
 

@@ -38,7 +38,15 @@ namespace DSCCertificateWebService
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                ProcessRequest(context);
+                try
+                {
+                    ProcessRequest(context);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
             }
         }
 
@@ -89,7 +97,7 @@ namespace DSCCertificateWebService
                 string jsonData = JsonConvert.SerializeObject(certPFX);
                 AsymmetricAlgorithm pvtKey = certPFX.GetRSAPrivateKey();
                 RSACryptoServiceProvider csp = null;
-                csp = (RSACryptoServiceProvider)certPFX.PrivateKey;
+                csp = certPFX.PrivateKey as RSACryptoServiceProvider;
                 if (csp != null)
                 {
                     DSCResponsemsg = SignCSP(dscRequest.StringBodyContent, csp);

@@ -40,7 +40,15 @@ namespace DSCCertificateWebService
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                ProcessRequest(context);
+                try
+                {
+                    ProcessRequest(context);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
             }
         }
 
@@ -91,7 +99,7 @@ namespace DSCCertificateWebService
                 string jsonData = JsonConvert.SerializeObject(certPFX);
                 AsymmetricAlgorithm pvtKey = certPFX.GetRSAPrivateKey();
                 RSACryptoServiceProvider csp = null;
-                csp = (RSACryptoServiceProvider)certPFX.PrivateKey;
+                csp = certPFX.PrivateKey as RSACryptoServiceProvider;
                 if (csp != null)
                 {
                     DSCResponsemsg = DigitalSignXml(dscRequest.StringBodyContent, certPFX);

@@ -22,8 +22,14 @@ namespace DSCSelectorApplication.Tests
     {
         private const string Url = "http://localhost:23121/";
         private static readonly HttpClient Client = new HttpClient();
-        private readonly CryptHelper cryptHelper = new CryptHelper();
+        private static readonly CryptHelper cryptHelper = new CryptHelper();
         private readonly X509Certificate2 dsc = new CryptHelper().GetDSCCertificateDetails();
+
+        public EndpointTests()
+        {
+            // The PDF endpoints write their files into this folder; that it is there must not stop them.
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PDFOutput"));
+        }
 
         [Fact]
         public void CertificateServiceReturnsTheDSCDetails()
@@ -92,6 +98,17 @@ namespace DSCSelectorApplication.Tests
             Assert.Equal("Invalid encrypted file", response.DSCReponse);
         }
 
+        [Theory]
+        [InlineData("DSCSignerService/")]
+        [InlineData("SignPDF/")]
+        [InlineData("SignText/")]
+        [InlineData("SignXML/")]
+        public void EmptyBodyIsAnsweredAndTheEndpointGoesOn(string endpoint)
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, Client.PostAsync(Url + endpoint, new StringContent("")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Client.SendAsync(new HttpRequestMessage(HttpMethod.Options, Url + endpoint)).Result.StatusCode);
+        }
+
         private DSCResponseModel SignerService(string serialNo, string position)
         {
             DSCRequestModel request = new DSCRequestModel { SerialNo = serialNo, DSCPosition = position, UnsingedPDF = Convert.ToBase64String(TwoPagePdf()) };
@@ -99,12 +116,12 @@ namespace DSCSelectorApplication.Tests
             return JsonConvert.DeserializeObject<DSCResponseModel>(body);
         }
 
-        private DSCResponseModel PostEncrypted(string endpoint, DSCRequestModel request, HttpStatusCode expected)
+        internal static DSCResponseModel PostEncrypted(string endpoint, DSCRequestModel request, HttpStatusCode expected)
         {
             return Post(endpoint, new RequestModel { InputRequest = cryptHelper.Encrypt(JsonConvert.SerializeObject(request)) }, expected);
         }
 
-        private DSCResponseModel Post(string endpoint, RequestModel request, HttpStatusCode expected)
+        private static DSCResponseModel Post(string endpoint, RequestModel request, HttpStatusCode expected)
         {
             HttpResponseMessage message = Client.PostAsync(Url + endpoint, new StringContent(JsonConvert.SerializeObject(request))).Result;
             Assert.Equal(expected, message.StatusCode);
@@ -112,7 +129,7 @@ namespace DSCSelectorApplication.Tests
             return JsonConvert.DeserializeObject<DSCResponseModel>(cryptHelper.Decrypt(response.Response));
         }
 
-        private static byte[] TwoPagePdf()
+        internal static byte[] TwoPagePdf()
         {
             using (MemoryStream stream = new MemoryStream())
             {
