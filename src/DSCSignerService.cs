@@ -166,6 +166,7 @@ namespace DSCCertificateWebService
 
             string serializedData = "";
             var response = new DSCResponseModel();
+            string tempFilePath = null;
             try
             {
                 var signGuid = Guid.NewGuid();
@@ -173,7 +174,7 @@ namespace DSCCertificateWebService
                 string DSCTempImage = @"Image";
 
                 string currentDirectory = Directory.GetCurrentDirectory();
-                string tempFilePath = Path.Combine(currentDirectory, tempFile, signGuid + ".pdf");
+                tempFilePath = Path.Combine(currentDirectory, tempFile, signGuid + ".pdf");
                 Directory.CreateDirectory(Path.Combine(currentDirectory, tempFile));
                 string DSCTempImagePath = Path.Combine(currentDirectory, DSCTempImage);
 
@@ -222,8 +223,8 @@ namespace DSCCertificateWebService
                                     iTextSharp.text.Font font = new iTextSharp.text.Font(baseFont, 6, iTextSharp.text.Font.NORMAL);
                                     appearance.Layer2Font = font;
 
-                                    float pageWidth = r.GetPageSize(r.NumberOfPages).Width;
-                                    float pageHeight = r.GetPageSize(r.NumberOfPages).Height;
+                                    float pageWidth = r.GetPageSize(PageNumber).Width;
+                                    float pageHeight = r.GetPageSize(PageNumber).Height;
 
                                     // Calculate the x-coordinate of the right bottom corner
                                     float x = pageWidth - width - margin;
@@ -270,8 +271,8 @@ namespace DSCCertificateWebService
                                         string sigTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm tt");
                                         appearance.SignDate = DateTime.ParseExact(sigTime, "MM/dd/yyyy hh:mm tt", null);
 
-                                        float pageWidth = r.GetPageSize(r.NumberOfPages).Width;
-                                        float pageHeight = r.GetPageSize(r.NumberOfPages).Height;
+                                        float pageWidth = r.GetPageSize(PageNumber).Width;
+                                        float pageHeight = r.GetPageSize(PageNumber).Height;
 
                                         // Calculate the x-coordinate of the right bottom corner
                                         float x = pageWidth - width - margin;
@@ -317,6 +318,8 @@ namespace DSCCertificateWebService
 
 
                 response.DSCReponse = "Failure";
+                if (File.Exists(tempFilePath))
+                    File.Delete(tempFilePath);
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
                 JObject json_data = JObject.Parse(serializedData.ToString());
                 return json_data;
@@ -332,12 +335,13 @@ namespace DSCCertificateWebService
 
             string serializedData = "";
             var response = new DSCResponseModel();
+            string tempFilePath = null;
             try
             {
                 var signGuid = Guid.NewGuid();
                 string tempDirectoryPath = "temp";
 
-                string tempFilePath = Path.Combine(System.Windows.Forms.Application.StartupPath, tempDirectoryPath);
+                tempFilePath = Path.Combine(System.Windows.Forms.Application.StartupPath, tempDirectoryPath);
 
 
                 var parser = new X509CertificateParser();
@@ -475,6 +479,8 @@ namespace DSCCertificateWebService
             catch (Exception ex)
             {
                 response.DSCReponse = "Failure";
+                if (File.Exists(tempFilePath))
+                    File.Delete(tempFilePath);
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
                 JObject json_data = JObject.Parse(serializedData.ToString());
                 return json_data;

@@ -160,6 +160,7 @@ namespace DSCCertificateWebService
             string outputString = "";
             DSCResponseModel dSCResponse = new DSCResponseModel();
             string actualSignaure = "";
+            string outputPath = null;
             try
             {
                 Guid obj = Guid.NewGuid();
@@ -170,7 +171,7 @@ namespace DSCCertificateWebService
                 string imageFilePath = Path.Combine(currentDirectory, imageFile);
 
                 string outputFile1 = obj.ToString() + ".pdf";
-                string outputPath = System.IO.Path.Combine(folderPath, outputFile1);
+                outputPath = System.IO.Path.Combine(folderPath, outputFile1);
                 Directory.CreateDirectory(folderPath);
 
                 // Parse certificate chain
@@ -234,8 +235,8 @@ namespace DSCCertificateWebService
                                                 Font font = new Font(baseFont, (8 - 2), Font.NORMAL);
                                                 sap.Layer2Font = font;
                                                 // Set the signature position on the page
-                                                float pageWidth = reader.GetPageSize(pageCount).Width;
-                                                float pageHeight = reader.GetPageSize(pageCount).Height;
+                                                float pageWidth = reader.GetPageSize(i).Width;
+                                                float pageHeight = reader.GetPageSize(i).Height;
                                                 float x = pageWidth - width - margin; ; // Calculate X-coordinate for the signature field
                                                 float y = margin; // Calculate Y-coordinate for the signature field
 
@@ -296,8 +297,8 @@ namespace DSCCertificateWebService
 
 
                                         // Set the signature position on the page
-                                        float pageWidth = reader.GetPageSize(reader.NumberOfPages).Width;
-                                        float pageHeight = reader.GetPageSize(reader.NumberOfPages).Height;
+                                        float pageWidth = reader.GetPageSize(i).Width;
+                                        float pageHeight = reader.GetPageSize(i).Height;
                                         float x = pageWidth - width - margin; ; // Calculate X-coordinate for the signature field
                                         float y = margin;     // Position: Bottom
 
@@ -343,6 +344,8 @@ namespace DSCCertificateWebService
             {
                 dSCResponse.DSCReponse = "Failure";
                 dSCResponse.Status = "Failure";
+                if (File.Exists(outputPath))
+                    File.Delete(outputPath);
                 outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
                 JObject json1 = JObject.Parse(outputString.ToString());
 
