@@ -77,7 +77,7 @@ namespace DSCCertificateWebService
 
                 dscModel.AuthorityName = authorityName;
                 dscModel.PublicKey = dscResponse.PublicKey.ToString();
-                dscModel.SerialNo = dscResponse.SerialNumber.ToString();
+                dscModel.SerialNo = dscResponse.SerialNumber;
                 dscModel.IssueDate =dscResponse.NotBefore.ToString("dd-MM-yyyy hh:mm:ss tt");
                 dscModel.ExpiryDate = dscResponse.NotAfter.ToString("dd-MM-yyyy hh:mm:ss tt");
 

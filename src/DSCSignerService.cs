@@ -91,7 +91,7 @@ namespace DSCCertificateWebService
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     responseData = serializer.Serialize(response);
                 }
-                else if (request.SerialNo == dscResponse.SerialNumber.ToString())
+                else if (request.SerialNo == dscResponse.SerialNumber)
                 {
                     if (request.DSCPosition == "Right")
                     {
@@ -110,7 +110,7 @@ namespace DSCCertificateWebService
                     responseData = serializer.Serialize(response);
                 }
 
-                DSCResponseModel signResult = Newtonsoft.Json.JsonConvert.DeserializeObject<DSCResponseModel>(responseData.ToString());
+                DSCResponseModel signResult = Newtonsoft.Json.JsonConvert.DeserializeObject<DSCResponseModel>(responseData);
 
                 string serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(signResult);
 
@@ -307,7 +307,7 @@ namespace DSCCertificateWebService
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
 
                 File.Delete(tempFilePath);
-                JObject json_data = JObject.Parse(serializedData.ToString());
+                JObject json_data = JObject.Parse(serializedData);
                 return json_data;
             }
             catch (Exception ex)
@@ -321,7 +321,7 @@ namespace DSCCertificateWebService
                 if (File.Exists(tempFilePath))
                     File.Delete(tempFilePath);
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
-                JObject json_data = JObject.Parse(serializedData.ToString());
+                JObject json_data = JObject.Parse(serializedData);
                 return json_data;
             }
         }
@@ -473,7 +473,7 @@ namespace DSCCertificateWebService
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
 
                 File.Delete(tempFilePath);
-                JObject json_data = JObject.Parse(serializedData.ToString());
+                JObject json_data = JObject.Parse(serializedData);
                 return json_data;
             }
             catch (Exception ex)
@@ -482,7 +482,7 @@ namespace DSCCertificateWebService
                 if (File.Exists(tempFilePath))
                     File.Delete(tempFilePath);
                 serializedData = Newtonsoft.Json.JsonConvert.SerializeObject(response, Formatting.Indented);
-                JObject json_data = JObject.Parse(serializedData.ToString());
+                JObject json_data = JObject.Parse(serializedData);
                 return json_data;
 
             }

@@ -132,7 +132,7 @@ namespace DSCCertificateWebService
                 {
                     response = DSCSignPDF(certificate, request.UnsingedPDF).ToString();
                 }
-                DSCResponseModel dresonseModes = JsonConvert.DeserializeObject<DSCResponseModel>(response.ToString());
+                DSCResponseModel dresonseModes = JsonConvert.DeserializeObject<DSCResponseModel>(response);
                 responseString = JsonConvert.SerializeObject(dresonseModes);
 
                 context.Response.ContentType = "application/json";
@@ -232,7 +232,7 @@ namespace DSCCertificateWebService
                                                 string formattedDate = DateTime.Now.ToString("MM/dd/yyyy hh:mm tt");
                                                 sap.SignDate = DateTime.ParseExact(formattedDate, "MM/dd/yyyy hh:mm tt", null);
                                                 BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA_BOLD, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
-                                                Font font = new Font(baseFont, (8 - 2), Font.NORMAL);
+                                                Font font = new Font(baseFont, 6, Font.NORMAL);
                                                 sap.Layer2Font = font;
                                                 // Set the signature position on the page
                                                 float pageWidth = reader.GetPageSize(i).Width;
@@ -336,7 +336,7 @@ namespace DSCCertificateWebService
                 File.Delete(outputPath);
 
 
-                JObject json1 = JObject.Parse(outputString.ToString());
+                JObject json1 = JObject.Parse(outputString);
 
                 return json1;
             }
@@ -347,7 +347,7 @@ namespace DSCCertificateWebService
                 if (File.Exists(outputPath))
                     File.Delete(outputPath);
                 outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
-                JObject json1 = JObject.Parse(outputString.ToString());
+                JObject json1 = JObject.Parse(outputString);
 
                 return json1;
             }
@@ -407,7 +407,7 @@ namespace DSCCertificateWebService
                                 string formattedDate = DateTime.Now.ToString("MM/dd/yyyy hh:mm tt");
                                 sap.SignDate = DateTime.ParseExact(formattedDate, "MM/dd/yyyy hh:mm tt", null);
                                 BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA_BOLD, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
-                                Font font = new Font(baseFont, (8 - 2), Font.NORMAL);
+                                Font font = new Font(baseFont, 6, Font.NORMAL);
                                 sap.Layer2Font = font;
                                 // Set the signature position on the page
                                 float pageWidth = reader.GetPageSize(reader.NumberOfPages).Width;
@@ -487,7 +487,7 @@ namespace DSCCertificateWebService
                 File.Delete(outputFile);
 
 
-                JObject json1 = JObject.Parse(outputString.ToString());
+                JObject json1 = JObject.Parse(outputString);
 
                 return json1;
             }
@@ -495,7 +495,7 @@ namespace DSCCertificateWebService
             {
                 dSCResponse.DSCReponse = "Failure";
                 string outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
-                JObject json1 = JObject.Parse(outputString.ToString());
+                JObject json1 = JObject.Parse(outputString);
 
                 return json1;
             }

@@ -188,7 +188,7 @@ namespace DSCCertificateWebService
                 // Create the SignedXml object and sign the XML document
                 SignedXml signedXml = new SignedXml(xmlDoc)
                 {
-                    SigningKey = (RSA)certPFX.GetRSAPrivateKey()
+                    SigningKey = certPFX.GetRSAPrivateKey()
                 };
 
                 signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
@@ -205,7 +205,7 @@ namespace DSCCertificateWebService
 
                 // Include the public key of the certificate in the signature
                 KeyInfo keyInfo = new KeyInfo();
-                RSA pvtKey = (RSA)certPFX.GetRSAPrivateKey();
+                RSA pvtKey = certPFX.GetRSAPrivateKey();
                 keyInfo.AddClause(new RSAKeyValue(pvtKey));
                 keyInfo.AddClause(new KeyInfoX509Data(certPFX));
 
