@@ -61,14 +61,14 @@ namespace DSCCertificateWebService
                 context.Response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
                 context.Response.Headers.Add("Access-Control-Allow-Headers", "Origin, X-Requested-With, Content-Type, Accept");
 
-                X509Certificate2 dscResponse = GetDSCCertificateDetails();
+                X509Certificate2 certificate = GetDSCCertificateDetails();
 
 
-                string dscJsondata = Newtonsoft.Json.JsonConvert.SerializeObject(dscResponse);
-                var n = dscResponse.GetRSAPrivateKey();
+                string dscJsondata = Newtonsoft.Json.JsonConvert.SerializeObject(certificate);
+                var privateKey = certificate.GetRSAPrivateKey();
                 var dscModel = new DSCModel();
 
-                string name = dscResponse.IssuerName.Name;
+                string name = certificate.IssuerName.Name;
                 string[] values = name.Split(',');
                 int cnIndex = Array.FindIndex(values, element => element.Contains("CN="));
                 string[] cnParts = values[cnIndex].Split('=');
@@ -76,21 +76,21 @@ namespace DSCCertificateWebService
 
 
                 dscModel.AuthorityName = authorityName;
-                dscModel.PublicKey = dscResponse.PublicKey.ToString();
-                dscModel.SerialNo = dscResponse.SerialNumber;
-                dscModel.IssueDate =dscResponse.NotBefore.ToString("dd-MM-yyyy hh:mm:ss tt");
-                dscModel.ExpiryDate = dscResponse.NotAfter.ToString("dd-MM-yyyy hh:mm:ss tt");
+                dscModel.PublicKey = certificate.PublicKey.ToString();
+                dscModel.SerialNo = certificate.SerialNumber;
+                dscModel.IssueDate =certificate.NotBefore.ToString("dd-MM-yyyy hh:mm:ss tt");
+                dscModel.ExpiryDate = certificate.NotAfter.ToString("dd-MM-yyyy hh:mm:ss tt");
 
-                string signName = dscResponse.SubjectName.Name;
+                string signName = certificate.SubjectName.Name;
                 string[] sValues = signName.Split(',');
                 int signCnIndex = Array.FindIndex(sValues, element => element.Contains("CN="));
                 string[] signCnParts = sValues[signCnIndex].Split('=');
-                string signzName = signCnParts[1];
+                string signatoryName = signCnParts[1];
 
-                dscModel.SignatoryName = signzName;
+                dscModel.SignatoryName = signatoryName;
                 dynamic deserializedData = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(dscJsondata);
                 dscModel.PublicKey = dscJsondata;
-                dscModel.privateKey = n;
+                dscModel.privateKey = privateKey;
                 string dscSerializedData = Newtonsoft.Json.JsonConvert.SerializeObject(dscModel);
 
                 context.Response.ContentType = "application/json";

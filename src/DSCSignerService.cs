@@ -80,26 +80,26 @@ namespace DSCCertificateWebService
                 context.Response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
                 context.Response.Headers.Add("Access-Control-Allow-Headers", "Origin, X-Requested-With, Content-Type, Accept");
 
-                X509Certificate2 dscResponse = GetDSCCertificateDetails();
+                X509Certificate2 certificate = GetDSCCertificateDetails();
 
                 string responseData = "";
                 DSCResponseModel response = new DSCResponseModel();
-                if (dscResponse.NotAfter.Date < DateTime.Now.Date)
+                if (certificate.NotAfter.Date < DateTime.Now.Date)
                 {
                     response = new DSCResponseModel();
                     response.DSCReponse = "DSC Expired";
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     responseData = serializer.Serialize(response);
                 }
-                else if (request.SerialNo == dscResponse.SerialNumber)
+                else if (request.SerialNo == certificate.SerialNumber)
                 {
                     if (request.DSCPosition == "Right")
                     {
-                        responseData = DSCSignPDF(dscResponse, request.UnsingedPDF).ToString();
+                        responseData = DSCSignPDF(certificate, request.UnsingedPDF).ToString();
                     }
                     else
                     {
-                        responseData = CounterDSCSignPDF(dscResponse, request.UnsingedPDF).ToString();
+                        responseData = CounterDSCSignPDF(certificate, request.UnsingedPDF).ToString();
                     }
                 }
                 else

@@ -132,8 +132,8 @@ namespace DSCCertificateWebService
                 {
                     response = DSCSignPDF(certificate, request.UnsingedPDF).ToString();
                 }
-                DSCResponseModel dresonseModes = JsonConvert.DeserializeObject<DSCResponseModel>(response);
-                responseString = JsonConvert.SerializeObject(dresonseModes);
+                DSCResponseModel signResult = JsonConvert.DeserializeObject<DSCResponseModel>(response);
+                responseString = JsonConvert.SerializeObject(signResult);
 
                 context.Response.ContentType = "application/json";
                 context.Response.StatusCode = 200;
@@ -159,19 +159,19 @@ namespace DSCCertificateWebService
 
             string outputString = "";
             DSCResponseModel dSCResponse = new DSCResponseModel();
-            string actualSignaure = "";
+            string actualSignature = "";
             string outputPath = null;
             try
             {
-                Guid obj = Guid.NewGuid();
+                Guid signGuid = Guid.NewGuid();
                 string outputFile = "PDFOutput";
                 string imageFile = "Image";
                 string currentDirectory = Directory.GetCurrentDirectory();
                 string folderPath = Path.Combine(currentDirectory, outputFile);
                 string imageFilePath = Path.Combine(currentDirectory, imageFile);
 
-                string outputFile1 = obj.ToString() + ".pdf";
-                outputPath = System.IO.Path.Combine(folderPath, outputFile1);
+                string outputFileName = signGuid.ToString() + ".pdf";
+                outputPath = System.IO.Path.Combine(folderPath, outputFileName);
                 Directory.CreateDirectory(folderPath);
 
                 // Parse certificate chain
@@ -250,7 +250,7 @@ namespace DSCCertificateWebService
                                                 // Sign the document with the certificate chain
                                                 MakeSignature.SignDetached(sap, signature, chain, null, null, null, 0, CryptoStandard.CMS);
 
-                                                actualSignaure = Convert.ToBase64String(signature.CapturedSignature);
+                                                actualSignature = Convert.ToBase64String(signature.CapturedSignature);
 
                                             }
                                         }
@@ -311,7 +311,7 @@ namespace DSCCertificateWebService
 
                                         // Sign the document with the certificate chain
                                         MakeSignature.SignDetached(sap, signature, chain, null, null, null, 0, CryptoStandard.CMS);
-                                        actualSignaure = Convert.ToBase64String(signature.CapturedSignature);
+                                        actualSignature = Convert.ToBase64String(signature.CapturedSignature);
                                     }
                                     stream1.Dispose();
                                 }
@@ -331,7 +331,7 @@ namespace DSCCertificateWebService
                 // Convert the byte array to a base64 string
                 string base64String1 = Convert.ToBase64String(fileBytes);
                 dSCResponse.SignedContent = base64String1;
-                dSCResponse.DSCSignature = actualSignaure;
+                dSCResponse.DSCSignature = actualSignature;
                 outputString = JsonConvert.SerializeObject(dSCResponse, Formatting.Indented);
                 File.Delete(outputPath);
 
@@ -358,11 +358,11 @@ namespace DSCCertificateWebService
         {
             string certinJson = "{\"X509Certificate2\" : " + certificate?.ToString() + ", \"pdfDoc\" : " + pdfDoc + "}";
 
-            string actualSignaure = "";
+            string actualSignature = "";
             DSCResponseModel dSCResponse = new DSCResponseModel();
             try
             {
-                Guid obj = Guid.NewGuid();
+                Guid signGuid = Guid.NewGuid();
                 string outputFile = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "temp");
 
                 // Parse certificate chain

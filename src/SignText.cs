@@ -69,7 +69,7 @@ namespace DSCCertificateWebService
 
                 string requestData = new StreamReader(context.Request.InputStream).ReadToEnd();
 
-                DSCResponseModel requestModel = new DSCResponseModel();
+                DSCResponseModel dSCResponse = new DSCResponseModel();
                 RequestModel request = new RequestModel();
                 request = JsonConvert.DeserializeObject<RequestModel>(requestData);
                 string decryptedString = cryptHelper.Decrypt(request.InputRequest);
@@ -77,9 +77,9 @@ namespace DSCCertificateWebService
                 if (string.IsNullOrEmpty(decryptedString) || string.IsNullOrWhiteSpace(decryptedString))
                 {
                     DSCResponsemsg = "Invalid encrypted file";
-                    requestModel.DSCReponse = DSCResponsemsg;
-                    requestModel.Status = "Failure";
-                    string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                    dSCResponse.DSCReponse = DSCResponsemsg;
+                    dSCResponse.Status = "Failure";
+                    string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                     context.Response.ContentType = "application/json";
                     context.Response.StatusCode = 400;
                     ResponseModel Response = new ResponseModel();
@@ -103,9 +103,9 @@ namespace DSCCertificateWebService
                     DSCResponsemsg = SignCSP(dscRequest.StringBodyContent, csp);
                     if (!string.IsNullOrEmpty(DSCResponsemsg) && !string.IsNullOrWhiteSpace(DSCResponsemsg))
                     {
-                        requestModel.DSCReponse = DSCResponsemsg;
-                        requestModel.Status = "Success";
-                        string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                        dSCResponse.DSCReponse = DSCResponsemsg;
+                        dSCResponse.Status = "Success";
+                        string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                         context.Response.ContentType = "application/json";
                         context.Response.StatusCode = 200;
                         ResponseModel Response = new ResponseModel();
@@ -119,9 +119,9 @@ namespace DSCCertificateWebService
                     else
                     {
                         DSCResponsemsg = "Failure to Sign";
-                        requestModel.DSCReponse = DSCResponsemsg;
-                        requestModel.Status = "Failure";
-                        string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                        dSCResponse.DSCReponse = DSCResponsemsg;
+                        dSCResponse.Status = "Failure";
+                        string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                         context.Response.ContentType = "application/json";
                         context.Response.StatusCode = 400;
                         ResponseModel Response = new ResponseModel();
@@ -136,9 +136,9 @@ namespace DSCCertificateWebService
                 else
                 {
                     DSCResponsemsg = "Invalid DSC";
-                    requestModel.DSCReponse = DSCResponsemsg;
-                    requestModel.Status = "Failure";
-                    string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                    dSCResponse.DSCReponse = DSCResponsemsg;
+                    dSCResponse.Status = "Failure";
+                    string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                     context.Response.ContentType = "application/json";
                     context.Response.StatusCode = 400;
                     ResponseModel Response = new ResponseModel();

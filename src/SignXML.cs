@@ -71,7 +71,7 @@ namespace DSCCertificateWebService
 
                 string requestData = new StreamReader(context.Request.InputStream).ReadToEnd();
 
-                DSCResponseModel requestModel = new DSCResponseModel();
+                DSCResponseModel dSCResponse = new DSCResponseModel();
                 RequestModel request = new RequestModel();
                 request = JsonConvert.DeserializeObject<RequestModel>(requestData);
                 string decryptedString = cryptHelper.Decrypt(request.InputRequest);
@@ -79,9 +79,9 @@ namespace DSCCertificateWebService
                 if (string.IsNullOrEmpty(decryptedString) || string.IsNullOrWhiteSpace(decryptedString))
                 {
                     DSCResponsemsg = "Invalid encrypted file";
-                    requestModel.DSCReponse = DSCResponsemsg;
-                    requestModel.Status = "Failure";
-                    string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                    dSCResponse.DSCReponse = DSCResponsemsg;
+                    dSCResponse.Status = "Failure";
+                    string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                     context.Response.ContentType = "application/json";
                     context.Response.StatusCode = 400;
                     ResponseModel Response = new ResponseModel();
@@ -105,10 +105,10 @@ namespace DSCCertificateWebService
                     DSCResponsemsg = DigitalSignXml(dscRequest.StringBodyContent, certPFX);
                     if (!string.IsNullOrEmpty(DSCResponsemsg) && !string.IsNullOrWhiteSpace(DSCResponsemsg))
                     {
-                        requestModel.SignedContent = DSCResponsemsg;
-                        requestModel.DSCReponse = "Signed Successfully";
-                        requestModel.Status = "Success";
-                        string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                        dSCResponse.SignedContent = DSCResponsemsg;
+                        dSCResponse.DSCReponse = "Signed Successfully";
+                        dSCResponse.Status = "Success";
+                        string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                         context.Response.ContentType = "application/json";
                         context.Response.StatusCode = 200;
                         ResponseModel Response = new ResponseModel();
@@ -122,9 +122,9 @@ namespace DSCCertificateWebService
                     else
                     {
                         DSCResponsemsg = "Failure to Sign";
-                        requestModel.DSCReponse = DSCResponsemsg;
-                        requestModel.Status = "Failure";
-                        string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                        dSCResponse.DSCReponse = DSCResponsemsg;
+                        dSCResponse.Status = "Failure";
+                        string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                         context.Response.ContentType = "application/json";
                         context.Response.StatusCode = 400;
                         ResponseModel Response = new ResponseModel();
@@ -139,9 +139,9 @@ namespace DSCCertificateWebService
                 else
                 {
                     DSCResponsemsg = "Invalid DSC";
-                    requestModel.DSCReponse = DSCResponsemsg;
-                    requestModel.Status = "Failure";
-                    string responsejsondata = JsonConvert.SerializeObject(requestModel);
+                    dSCResponse.DSCReponse = DSCResponsemsg;
+                    dSCResponse.Status = "Failure";
+                    string responsejsondata = JsonConvert.SerializeObject(dSCResponse);
                     context.Response.ContentType = "application/json";
                     context.Response.StatusCode = 400;
                     ResponseModel Response = new ResponseModel();
