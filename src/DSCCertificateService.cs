@@ -88,7 +88,6 @@ namespace DSCCertificateWebService
                 string signatoryName = signCnParts[1];
 
                 dscModel.SignatoryName = signatoryName;
-                dynamic deserializedData = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(dscJsondata);
                 dscModel.PublicKey = dscJsondata;
                 dscModel.privateKey = privateKey;
                 string dscSerializedData = Newtonsoft.Json.JsonConvert.SerializeObject(dscModel);
@@ -130,11 +129,6 @@ namespace DSCCertificateWebService
                 }
             }
 
-            if (selectedCertificate != null)
-            {
-
-                string issuerName = selectedCertificate.IssuerName.Name;
-            }
             store.Close();
 
             return selectedCertificate;

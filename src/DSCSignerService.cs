@@ -152,8 +152,6 @@ namespace DSCCertificateWebService
                 }
             }
 
-            string issuerName = selectedCertificate?.IssuerName.Name;
-
             store.Close();
             return selectedCertificate;
         }
@@ -162,8 +160,6 @@ namespace DSCCertificateWebService
 
         public JObject DSCSignPDF(X509Certificate2 certificate, string pdfDoc)
         {
-            string responseMessage = "{\"X509Certificate2\" : " + certificate?.ToString() + ", \"pdfDoc\" : " + pdfDoc + "}";
-
             string serializedData = "";
             var response = new DSCResponseModel();
             string tempFilePath = null;
@@ -310,13 +306,8 @@ namespace DSCCertificateWebService
                 JObject json_data = JObject.Parse(serializedData);
                 return json_data;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string AddtnlInfo = "DSC";
-                string cls = "DSCSignPDF";
-                string func = "DSCSign";
-
-
                 response.DSCReponse = "Failure";
                 if (File.Exists(tempFilePath))
                     File.Delete(tempFilePath);
@@ -331,14 +322,11 @@ namespace DSCCertificateWebService
 
         public JObject CounterDSCSignPDF(X509Certificate2 certificate, string pdfDoc)
         {
-            string responseMessage = "{\"X509Certificate2\" : " + certificate?.ToString() + ", \"pdfDoc\" : " + pdfDoc + "}";
-
             string serializedData = "";
             var response = new DSCResponseModel();
             string tempFilePath = null;
             try
             {
-                var signGuid = Guid.NewGuid();
                 string tempDirectoryPath = "temp";
 
                 tempFilePath = Path.Combine(System.Windows.Forms.Application.StartupPath, tempDirectoryPath);
@@ -476,7 +464,7 @@ namespace DSCCertificateWebService
                 JObject json_data = JObject.Parse(serializedData);
                 return json_data;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 response.DSCReponse = "Failure";
                 if (File.Exists(tempFilePath))

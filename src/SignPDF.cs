@@ -88,8 +88,7 @@ namespace DSCCertificateWebService
 
                 DSCResponseModel dSCResponse = new DSCResponseModel();
 
-                RequestModel requestmodel = new RequestModel();
-                requestmodel = JsonConvert.DeserializeObject<RequestModel>(jsonString);
+                RequestModel requestmodel = JsonConvert.DeserializeObject<RequestModel>(jsonString);
                 string requestdata = cryptHelper.Decrypt(requestmodel.InputRequest);
 
                 string responseString = "";
@@ -116,8 +115,7 @@ namespace DSCCertificateWebService
                 }
 
 
-                DSCRequestModel request;
-                request = JsonConvert.DeserializeObject<DSCRequestModel>(requestdata);
+                DSCRequestModel request = JsonConvert.DeserializeObject<DSCRequestModel>(requestdata);
 
                 X509Certificate2 certificate = cryptHelper.GetDSCCertificateDetails();
                 string response = "";
@@ -154,9 +152,6 @@ namespace DSCCertificateWebService
         }
         public JObject DSCSignPDF(X509Certificate2 certificate, string pdfDoc)
         {
-
-            string certinJson = "{\"X509Certificate2\" : " + certificate?.ToString() + ", \"pdfDoc\" : " + pdfDoc +"}";
-
             string outputString = "";
             DSCResponseModel dSCResponse = new DSCResponseModel();
             string actualSignature = "";
@@ -356,13 +351,9 @@ namespace DSCCertificateWebService
 
         public JObject CounterDSCSignPDF(X509Certificate2 certificate, string pdfDoc)
         {
-            string certinJson = "{\"X509Certificate2\" : " + certificate?.ToString() + ", \"pdfDoc\" : " + pdfDoc + "}";
-
-            string actualSignature = "";
             DSCResponseModel dSCResponse = new DSCResponseModel();
             try
             {
-                Guid signGuid = Guid.NewGuid();
                 string outputFile = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "temp");
 
                 // Parse certificate chain

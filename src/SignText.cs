@@ -70,8 +70,7 @@ namespace DSCCertificateWebService
                 string requestData = new StreamReader(context.Request.InputStream).ReadToEnd();
 
                 DSCResponseModel dSCResponse = new DSCResponseModel();
-                RequestModel request = new RequestModel();
-                request = JsonConvert.DeserializeObject<RequestModel>(requestData);
+                RequestModel request = JsonConvert.DeserializeObject<RequestModel>(requestData);
                 string decryptedString = cryptHelper.Decrypt(request.InputRequest);
                 string DSCResponsemsg = "";
                 if (string.IsNullOrEmpty(decryptedString) || string.IsNullOrWhiteSpace(decryptedString))
@@ -94,10 +93,7 @@ namespace DSCCertificateWebService
 
                 DSCRequestModel dscRequest = JsonConvert.DeserializeObject<DSCRequestModel>(decryptedString);
                 X509Certificate2 certPFX = cryptHelper.GetDSCCertificateDetails();
-                string jsonData = JsonConvert.SerializeObject(certPFX);
-                AsymmetricAlgorithm pvtKey = certPFX.GetRSAPrivateKey();
-                RSACryptoServiceProvider csp = null;
-                csp = certPFX.PrivateKey as RSACryptoServiceProvider;
+                RSACryptoServiceProvider csp = certPFX.PrivateKey as RSACryptoServiceProvider;
                 if (csp != null)
                 {
                     DSCResponsemsg = SignCSP(dscRequest.StringBodyContent, csp);
