@@ -170,8 +170,9 @@ namespace DSCCertificateWebService
                 string DSCTempImage = @"Image";
 
                 string currentDirectory = Directory.GetCurrentDirectory();
-                tempFilePath = Path.Combine(currentDirectory, tempFile, signGuid + ".pdf");
-                Directory.CreateDirectory(Path.Combine(currentDirectory, tempFile));
+                string folderPath = Path.Combine(currentDirectory, tempFile);
+                tempFilePath = Path.Combine(folderPath, signGuid + ".pdf");
+                Directory.CreateDirectory(folderPath);
                 string DSCTempImagePath = Path.Combine(currentDirectory, DSCTempImage);
 
                 var parser = new X509CertificateParser();
